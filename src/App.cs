@@ -1063,7 +1063,7 @@ namespace SpeakWise
                 case AppState.Listening:
                     try
                     {
-                        await _asrService?.StopRecognitionAsync() ?? Task.CompletedTask;
+                        await (_asrService?.StopRecognitionAsync() ?? Task.CompletedTask);
                     }
                     catch { }
                     _viewModel.CurrentState = AppState.Idle;

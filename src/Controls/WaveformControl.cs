@@ -211,7 +211,7 @@ namespace SpeakWise.Controls
                 var buffer = new float[1024];
                 int samplesRead;
                 
-                while ((samplesRead = reader.Read(buffer, 0, buffer.Length)) > 0)
+                while ((samplesRead = reader.Read(buffer.AsSpan())) > 0)
                 {
                     for (int i = 0; i < samplesRead; i++)
                     {

@@ -149,15 +149,12 @@ namespace SpeakWise.Services
                     db.SetSettingAsync("GatewayEndpoint", _userSettings.GatewayEndpoint)
                 };
 
-                // Prompts are written only when non-null.
-                if (_userSettings.CustomPromptChat != null)
-                    tasks.Add(db.SetSettingAsync("CustomPromptChat", _userSettings.CustomPromptChat));
-                if (_userSettings.CustomPromptFormal != null)
-                    tasks.Add(db.SetSettingAsync("CustomPromptFormal", _userSettings.CustomPromptFormal));
-                if (_userSettings.CustomPromptTranslate != null)
-                    tasks.Add(db.SetSettingAsync("CustomPromptTranslate", _userSettings.CustomPromptTranslate));
-                if (_userSettings.CustomPromptWhisper != null)
-                    tasks.Add(db.SetSettingAsync("CustomPromptWhisper", _userSettings.CustomPromptWhisper));
+                // A null prompt (reset to default) is written as "", which reads back as the
+                // built-in prompt.
+                tasks.Add(db.SetSettingAsync("CustomPromptChat", _userSettings.CustomPromptChat ?? ""));
+                tasks.Add(db.SetSettingAsync("CustomPromptFormal", _userSettings.CustomPromptFormal ?? ""));
+                tasks.Add(db.SetSettingAsync("CustomPromptTranslate", _userSettings.CustomPromptTranslate ?? ""));
+                tasks.Add(db.SetSettingAsync("CustomPromptWhisper", _userSettings.CustomPromptWhisper ?? ""));
 
                 Task.WhenAll(tasks).GetAwaiter().GetResult();
             }

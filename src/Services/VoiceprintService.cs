@@ -114,7 +114,7 @@ public class VoiceprintService : IVoiceprintService, IDisposable
     /// <summary>
     /// 与机主声纹比对，返回是否匹配和相似度分数
     /// </summary>
-    public (bool IsOwner, float Score) VerifySpeakerWithScore(float[] audioSamples)
+    public (bool isMatch, float score) VerifySpeakerWithScore(float[] audioSamples)
     {
         if (!HasOwnerVoiceprint)
             return (false, 0f);
