@@ -36,6 +36,7 @@ namespace SpeakWise
 
         private static string AsrModelDir => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "ASR");
         private static string LlmModelDir => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "LLM");
+        public static string VoiceprintModelPath => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "Voiceprint", "voiceprint.onnx");
 
         protected override void OnStartup(StartupEventArgs e)
         {
