@@ -29,6 +29,10 @@ namespace SpeakWise
         private QwenCloudService? _qwenService;
         private HotwordsService? _hotwordsService;
         private HotkeyConfigService? _hotkeyConfigService;
+        private VoiceprintService? _voiceprintService;
+        private VoiceGateService? _voiceGateService;
+        private RecordingTimeoutService? _recordingTimeout;
+        private CaretTrackingService? _caretTracking;
         private bool _llmLoadRequested = false;
         private bool _llmLoadFailed = false;
         private System.Threading.CancellationTokenSource? _processingCts;
@@ -79,6 +83,7 @@ namespace SpeakWise
                     InitializeWhisperModeService();
                     InitializeNetworkMonitor();
                     InitializeIdeDetection();
+                    ApplyCaretFollowing();
                     
                     // 延迟初始化内存监控和 JIT 预热（不影响启动速度）
                     Helpers.StartupOptimizer.DeferredInit(() =>
@@ -153,6 +158,10 @@ namespace SpeakWise
                 settingsWindow.OnSoundEnabledChanged += (s, isEnabled) =>
                 {
                     _configService?.SetSoundEnabled(isEnabled);
+                    if (_soundService != null)
+                    {
+                        _soundService.IsMuted = !isEnabled;
+                    }
                 };
 
                 settingsWindow.OnIdeAutoSwitchChanged += (s, isEnabled) =>
@@ -164,6 +173,7 @@ namespace SpeakWise
                 };
 
                 settingsWindow.ShowDialog();
+                ApplyChangedSettings();
 
                 // 配置可能已更改，重新初始化 LLM 策略服务
                 if (_llmStrategy != null)
@@ -184,6 +194,36 @@ namespace SpeakWise
             catch (Exception ex)
             {
                 MessageBox.Show($"无法打开设置窗口: {ex.Message}\n\n详情: {ex}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        /// <summary>
+        /// 设置窗口关闭后，让运行中的服务使用新设置
+        /// </summary>
+        private async void ApplyChangedSettings()
+        {
+            var settings = _configService!.UserSettings;
+            if (_audioDuckingService != null)
+            {
+                _audioDuckingService.IsEnabled = settings.AudioDuckingEnabled;
+            }
+            if (_ideDetection != null)
+            {
+                _ideDetection.SmartHintEnabled = settings.IdeSmartHintEnabled;
+            }
+            _whisperModeService?.UpdateGain((float)settings.WhisperGain);
+            ApplyCaretFollowing();
+
+            if (_voiceGateService != null && _voiceprintService != null)
+            {
+                _voiceGateService.IsEnabled = settings.VoiceLockEnabled;
+                _voiceprintService.Threshold = (float)settings.VoiceLockThreshold;
+                _floatingBar?.SetVoiceLockEnabled(settings.VoiceLockEnabled);
+                // 设置窗口可能重新注册或清除了机主声纹
+                if (_voiceprintService.IsInitialized && !await _voiceprintService.LoadOwnerVoiceprintAsync())
+                {
+                    _voiceprintService.ClearOwnerVoiceprint();
+                }
             }
         }
 
@@ -368,11 +408,79 @@ namespace SpeakWise
 
                 _asrService.Initialize();
                 InitializeHotwordsService();
+                InitializeVoiceLock();
+                InitializeRecordingTimeout();
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"ASR 服务初始化失败: {ex.Message}", "言之", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private async void InitializeVoiceLock()
+        {
+            var settings = _configService!.UserSettings;
+            _voiceprintService = new VoiceprintService { Threshold = (float)settings.VoiceLockThreshold };
+            _voiceGateService = new VoiceGateService(_voiceprintService) { IsEnabled = settings.VoiceLockEnabled };
+            _asrService!.SetVoiceGateService(_voiceGateService);
+            _floatingBar?.SetVoiceLockEnabled(settings.VoiceLockEnabled);
+
+            _asrService.OnVoiceGateResult += (s, result) =>
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    if (!result.IsAllowed)
+                    {
+                        // 非机主声音：本轮录音作废
+                        _viewModel!.RecognizedText = string.Empty;
+                    }
+                    _floatingBar?.SetVoiceLockVerified(result.IsAllowed);
+                });
+            };
+
+            await _voiceprintService.InitializeAsync(VoiceprintModelPath);
+        }
+
+        private void InitializeRecordingTimeout()
+        {
+            _recordingTimeout = new RecordingTimeoutService();
+            _asrService!.SetTimeoutService(_recordingTimeout);
+
+            _recordingTimeout.OnDurationUpdated += (s, seconds) =>
+            {
+                int max = _recordingTimeout.MaxDurationSeconds;
+                _floatingBar?.ShowRecordingDuration(seconds, max, max - seconds <= 10);
+            };
+            _recordingTimeout.OnTimeout += (s, e) => _floatingBar?.ShowTimeoutMessage();
+        }
+
+        /// <summary>
+        /// 按设置开启或关闭悬浮条跟随光标
+        /// </summary>
+        private void ApplyCaretFollowing()
+        {
+            if (_floatingBar == null) return;
+
+            if (_configService?.UserSettings.CaretFollowingEnabled != true)
+            {
+                _caretTracking?.StopTracking();
+                return;
+            }
+
+            if (_caretTracking == null)
+            {
+                _caretTracking = new CaretTrackingService();
+                _caretTracking.CaretPositionChanged += (s, caretPos) =>
+                {
+                    var barSize = new Size(_floatingBar.ActualWidth, _floatingBar.ActualHeight);
+                    var position = _caretTracking.CalculateFloatingBarPosition(caretPos, barSize, SystemParameters.WorkArea);
+                    _floatingBar.Left = position.X;
+                    _floatingBar.Top = position.Y;
+                };
+                _floatingBar.OnUserDragged += (s, e) => _caretTracking.OnUserDragged();
+                _floatingBar.OnDoubleClicked += (s, e) => _caretTracking.ResumeFollowing();
+            }
+            _caretTracking.StartTracking();
         }
 
         private void InitializeHotwordsService()
@@ -463,6 +571,7 @@ namespace SpeakWise
                 if (_configService != null)
                 {
                     _whisperModeService = new WhisperModeService(_configService);
+                    _asrService?.SetWhisperModeService(_whisperModeService);
                 }
             }
             catch (Exception)
@@ -646,8 +755,14 @@ namespace SpeakWise
                     qwenService.SetCurrentLanguage(_ideDetection.CurrentLanguage);
                 }
 
+                qwenService.SetWhisperModeService(_whisperModeService);
+
                 _llmStrategy = new LlmStrategyService(qwenService, gatewayService, _configService);
                 _llmService = _llmStrategy;
+                if (_networkMonitor != null)
+                {
+                    _llmStrategy.SetOfflineMode(!_networkMonitor.IsOnline);
+                }
 
                 _llmStrategy.OnStrategyChanged += (s, strategy) =>
                 {
@@ -800,6 +915,12 @@ namespace SpeakWise
             _viewModel!.CurrentState = AppState.Listening;
             _viewModel.RecognizedText = string.Empty;
 
+            _floatingBar!.ResetVoiceLockState();
+            if (_voiceGateService != null)
+            {
+                _voiceGateService.IsShiftBypass = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0;
+            }
+
             _soundService?.PlayStartSound();
             
             Console.WriteLine("调用 SetListeningState");
@@ -839,6 +960,7 @@ namespace SpeakWise
         private async Task ProcessSpeechAsync()
         {
             string rawText = _viewModel!.RecognizedText;
+            var processingStart = DateTime.Now;
 
             if (string.IsNullOrWhiteSpace(rawText))
             {
@@ -868,6 +990,7 @@ namespace SpeakWise
                 _audioDuckingService?.StopDucking();
 
                 await OutputTextAsync(outputText);
+                await AddHistoryRecordAsync(rawText, outputText, false, processingStart);
 
                 await Task.Delay(2000);
                 if (_viewModel.CurrentState == AppState.Completed)
@@ -890,11 +1013,12 @@ namespace SpeakWise
                 string polishedText;
 
                 bool modelReady = await EnsureLlmLoadedAsync();
-                if (modelReady && _llmService != null && _llmService.IsModelLoaded)
+                bool usedLlm = modelReady && _llmService != null && _llmService.IsModelLoaded;
+                if (usedLlm)
                 {
                     _llmService.OnTokenGenerated += OnLlmTokenGenerated;
-                    polishedText = await _llmService.PolishTextAsync(rawText, _viewModel.CurrentMode, _processingCts.Token);
-                    _llmService.OnTokenGenerated -= OnLlmTokenGenerated;
+                    polishedText = await _llmService!.PolishTextAsync(rawText, _viewModel.CurrentMode, _processingCts.Token);
+                    _llmService!.OnTokenGenerated -= OnLlmTokenGenerated;
                 }
                 else
                 {
@@ -916,6 +1040,7 @@ namespace SpeakWise
                 _audioDuckingService?.StopDucking();
 
                 await OutputTextAsync(polishedText);
+                await AddHistoryRecordAsync(rawText, polishedText, usedLlm, processingStart);
 
                 await Task.Delay(3000);
                 if (_viewModel.CurrentState == AppState.Completed)
@@ -944,6 +1069,31 @@ namespace SpeakWise
                 await Task.Delay(2000);
                 _viewModel.CurrentState = AppState.Idle;
                 _floatingBar.SetIdleState();
+            }
+        }
+
+        /// <summary>
+        /// 每次听写输出记入历史
+        /// </summary>
+        private async Task AddHistoryRecordAsync(string rawText, string outputText, bool usedLlm, DateTime processingStart)
+        {
+            if (_historyService == null) return;
+
+            try
+            {
+                await _historyService.AddRecordAsync(new HistoryRecord
+                {
+                    OriginalText = rawText,
+                    PolishedText = outputText,
+                    Mode = _viewModel!.CurrentMode.ToString(),
+                    CreatedAt = DateTime.Now,
+                    TargetApp = _targetWindowTitle,
+                    UsedCloud = usedLlm,
+                    ProcessingTime = (int)(DateTime.Now - processingStart).TotalMilliseconds
+                });
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -1212,6 +1362,12 @@ namespace SpeakWise
             _networkMonitor?.Dispose();
             
             _memoryWatchdog?.Dispose();
+            _caretTracking?.Dispose();
+            _ideDetection?.Dispose();
+            _audioDuckingService?.Dispose();
+            _voiceGateService?.Dispose();
+            _voiceprintService?.Dispose();
+            _soundService?.Dispose();
             _historyService?.Dispose();
             _undoService?.ClearHistory();
             _inputService?.Dispose();

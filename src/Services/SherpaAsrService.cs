@@ -18,6 +18,7 @@ public class SherpaAsrService : IAsrService, IDisposable
     private bool _isRecording;
     private IVoiceGateService? _voiceGateService;
     private IRecordingTimeoutService? _timeoutService;
+    private IWhisperModeService? _whisperModeService;
     private bool _isGateBlocked; // 声纹验证未通过，不推送文本
 
     // 音频参数
@@ -135,6 +136,14 @@ public class SherpaAsrService : IAsrService, IDisposable
         _timeoutService = timeoutService;
     }
 
+    /// <summary>
+    /// 设置耳语模式服务（开启时对麦克风采样加增益）
+    /// </summary>
+    public void SetWhisperModeService(IWhisperModeService whisperModeService)
+    {
+        _whisperModeService = whisperModeService;
+    }
+
     private void OnVoiceGateResultReceived(object? sender, VoiceGateResult result)
     {
         if (!result.IsAllowed)
@@ -148,10 +157,11 @@ public class SherpaAsrService : IAsrService, IDisposable
     /// <summary>
     /// 录音超时回调
     /// </summary>
-    private void OnRecordingTimeout(object? sender, EventArgs e)
+    private async void OnRecordingTimeout(object? sender, EventArgs e)
     {
-        // 超时后自动停止录音
-        _ = StopRecognitionAsync();
+        // 超时后自动停止录音，并像语音结束一样交给上层处理
+        await StopRecognitionAsync();
+        OnSpeechEnd?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnAudioDataAvailable(object? sender, WaveInEventArgs e)
@@ -173,6 +183,9 @@ public class SherpaAsrService : IAsrService, IDisposable
         
         var volume = Math.Min(maxAmp * 2.0f, 1.0f);
         OnVolumeChanged?.Invoke(this, volume);
+
+        if (_whisperModeService != null)
+            samples = _whisperModeService.ProcessAudioSamples(samples);
 
         // 推送音频样本到门禁服务（门禁内部自动检测是否有活跃会话）
         _voiceGateService?.AcceptAudioSamples(samples);

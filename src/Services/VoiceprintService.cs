@@ -3,6 +3,7 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using SherpaOnnx;
 using SpeakWise.Services;
 
 namespace SpeakWise.Services;
@@ -22,7 +23,7 @@ public class VoiceprintService : IVoiceprintService, IDisposable
     private bool _disposed;
     private float[]? _ownerEmbedding;
 
-    private IntPtr _extractorHandle = IntPtr.Zero;
+    private SpeakerEmbeddingExtractor? _extractor;
 
     public bool IsInitialized => _isInitialized;
 
@@ -60,11 +61,8 @@ public class VoiceprintService : IVoiceprintService, IDisposable
 
             await Task.Run(() =>
             {
-                _extractorHandle = CreateSpeakerEmbeddingExtractor(modelPath);
+                _extractor = CreateSpeakerEmbeddingExtractor(modelPath);
             });
-
-            if (_extractorHandle == IntPtr.Zero)
-                return false;
 
             _isInitialized = true;
 
@@ -85,7 +83,7 @@ public class VoiceprintService : IVoiceprintService, IDisposable
     /// </summary>
     public float[] ExtractEmbedding(float[] audioSamples)
     {
-        if (!_isInitialized || _extractorHandle == IntPtr.Zero)
+        if (!_isInitialized || _extractor == null)
             return Array.Empty<float>();
 
         // 至少需要 1s 音频（16kHz）
@@ -325,14 +323,14 @@ public class VoiceprintService : IVoiceprintService, IDisposable
         }
     }
 
-    // ===== 特征提取（占位实现） =====
+    // ===== 特征提取 =====
 
     /// <summary>
     /// 创建说话人特征提取器
     /// </summary>
-    private IntPtr CreateSpeakerEmbeddingExtractor(string modelPath)
+    private static SpeakerEmbeddingExtractor CreateSpeakerEmbeddingExtractor(string modelPath)
     {
-        return new IntPtr(1); // FALLBACK: 特征提取未就绪，返回占位句柄
+        return new SpeakerEmbeddingExtractor(new SpeakerEmbeddingExtractorConfig { Model = modelPath });
     }
 
     /// <summary>
@@ -340,11 +338,10 @@ public class VoiceprintService : IVoiceprintService, IDisposable
     /// </summary>
     private float[] ExtractEmbeddingInternal(float[] audioSamples)
     {
-        // 生成随机 512 维向量（用于演示）
-        var embedding = new float[EmbeddingDimension];
-        var random = new Random(audioSamples.GetHashCode());
-        for (int i = 0; i < EmbeddingDimension; i++)
-            embedding[i] = (float)(random.NextDouble() * 2 - 1);
+        using var stream = _extractor!.CreateStream();
+        stream.AcceptWaveform(16000, audioSamples);
+        stream.InputFinished();
+        var embedding = _extractor.Compute(stream);
 
         NormalizeVector(embedding);
         return embedding;
@@ -360,9 +357,10 @@ public class VoiceprintService : IVoiceprintService, IDisposable
     {
         if (_disposed) return;
 
-        if (_extractorHandle != IntPtr.Zero)
+        if (_extractor != null)
         {
-            _extractorHandle = IntPtr.Zero;
+            _extractor.Dispose();
+            _extractor = null;
         }
 
         _disposed = true;
