@@ -246,6 +246,16 @@ namespace SpeakWise
 
             RegisterHotkeysFromConfig();
 
+            // 只订阅一次：ReloadHotkeys 会再次调用 RegisterHotkeysFromConfig
+            _hotkeyService.OnCancelKeyPressed += (s, e) =>
+            {
+                OnEscapePressed();
+            };
+            _hotkeyService.OnRefineKeyPressed += (s, e) =>
+            {
+                OnF2RefinePressed();
+            };
+
             _hotkeyService.OnCapsLockLongPress += (s, e) =>
             {
                 Dispatcher.Invoke(() => OnF1Pressed());
@@ -297,10 +307,6 @@ namespace SpeakWise
             {
                 _hotkeyService.SetCancelKeyInterceptCheck(escapeBinding.Key, escapeBinding.Modifiers, () =>
                     _viewModel?.CurrentState == AppState.Listening || _viewModel?.CurrentState == AppState.Processing);
-                _hotkeyService.OnCancelKeyPressed += (s, e) =>
-                {
-                    OnEscapePressed();
-                };
             }
 
             var ctrlShiftZBinding = _hotkeyConfigService.GetBinding(HotkeyAction.RedoRecording);
@@ -313,10 +319,6 @@ namespace SpeakWise
             if (f2Binding != null && f2Binding.Key != 0)
             {
                 _hotkeyService.SetRefineKeyInterceptCheck(f2Binding.Key, f2Binding.Modifiers, ShouldInterceptRefineKey);
-                _hotkeyService.OnRefineKeyPressed += (s, e) =>
-                {
-                    OnF2RefinePressed();
-                };
             }
 
             UpdateFloatingBarHints();
