@@ -84,7 +84,7 @@ namespace SpeakWise.Services
 
             // The counter increases only after a successful response, so failed calls do not use
             // up the local quota.
-            if (_hourlyRequestCount > MAX_REQUESTS_PER_HOUR)
+            if (_hourlyRequestCount >= MAX_REQUESTS_PER_HOUR)
             {
                 var remaining = _hourlyResetTime - DateTime.Now;
                 OnRateLimited?.Invoke(this, new RateLimitInfo
@@ -176,16 +176,17 @@ namespace SpeakWise.Services
                     OnUsageUpdated?.Invoke(this, _remainingCount);
                 }
 
+                // Counted before the replay, so a request cancelled during it still counts.
+                _hourlyRequestCount++;
+
                 // Replays the finished result one character at a time with a 5 ms delay. A
-                // 200-character result therefore takes at least about 1 second, and cancelling
-                // during the replay throws before the count is updated.
+                // 200-character result therefore takes at least about 1 second.
                 foreach (var ch in result)
                 {
                     OnTokenGenerated?.Invoke(this, ch.ToString());
                     await Task.Delay(5, cancellationToken);
                 }
 
-                _hourlyRequestCount++;
                 return result;
             }
 
