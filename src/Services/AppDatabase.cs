@@ -101,17 +101,31 @@ namespace SpeakWise.Services
 
                 // Any of the three tables missing sends the whole file through table creation
                 // again. Every statement there uses IF NOT EXISTS or INSERT OR IGNORE, so existing
-                // tables, settings and bindings are kept, and a history table with the old layout
-                // is not upgraded on this path.
+                // tables, settings and bindings are kept; an older database then still has its old
+                // history table, which the migration below upgrades.
                 if (tableCount < 3)
                 {
                     // 需要创建新表结构
                     await CreateDatabaseAsync();
                 }
-                else
+
+                // 检查并迁移 history 表结构
+                await MigrateHistoryTableAsync(connection);
+            }
+
+            // The given hotkey_bindings table names its text column description, but bindings are
+            // written and read as display_name, so that column is added when missing.
+            await using (var connection = new SqliteConnection(_connectionString))
+            {
+                await connection.OpenAsync();
+                await using var hasColumn = new SqliteCommand(
+                    "SELECT COUNT(*) FROM pragma_table_info(@table) WHERE name = @name", connection);
+                hasColumn.Parameters.AddWithValue("@table", "hotkey_bindings");
+                hasColumn.Parameters.AddWithValue("@name", "display_name");
+                if (Convert.ToInt32(await hasColumn.ExecuteScalarAsync()) == 0)
                 {
-                    // 检查并迁移 history 表结构
-                    await MigrateHistoryTableAsync(connection);
+                    await using var addColumn = new SqliteCommand("ALTER TABLE hotkey_bindings ADD COLUMN display_name TEXT", connection);
+                    await addColumn.ExecuteNonQueryAsync();
                 }
             }
 
@@ -123,7 +137,7 @@ namespace SpeakWise.Services
         /// </summary>
         private async Task MigrateHistoryTableAsync(SqliteConnection connection)
         {
-            // Each statement, and this method as a whole, swallows its errors, so startup
+            // Each added column, and this method as a whole, swallows its errors, so startup
             // continues on a table that was not upgraded.
             try
             {
@@ -167,17 +181,22 @@ namespace SpeakWise.Services
 
                     // The script is split on ';' and each piece runs as its own command in the
                     // order written: create history_new, copy the rows, drop history, rename.
-                    // Pieces that start with "--" after trimming are skipped, so a comment must
-                    // not sit at the start of a statement or that statement is dropped with it.
+                    // Each piece starts with a "--" comment line, so comment lines are dropped
+                    // before deciding whether anything is left to run. A failing step stops the
+                    // rest, so the old table is never dropped before its rows were copied.
                     foreach (var cmd in migrateCommands)
                     {
-                        var trimmed = cmd.Trim();
-                        if (!string.IsNullOrEmpty(trimmed) && !trimmed.StartsWith("--"))
+                        var trimmed = string.Join('\n', cmd.Split('\n').Where(line => !line.TrimStart().StartsWith("--"))).Trim();
+                        if (!string.IsNullOrEmpty(trimmed))
                         {
                             await using var migrateCmd = new SqliteCommand(trimmed, connection);
-                            try { await migrateCmd.ExecuteNonQueryAsync(); } catch { }
+                            await migrateCmd.ExecuteNonQueryAsync();
                         }
                     }
+
+                    // The new table lacks audio_path and processing_time; the second pass finds
+                    // original_text (a failed step has thrown instead) and adds them.
+                    await MigrateHistoryTableAsync(connection);
                 }
                 else if (columns.Contains("original_text"))
                 {
@@ -416,7 +435,8 @@ namespace SpeakWise.Services
                 {
                     KeyCode = (uint)reader.GetInt64(1),
                     Modifiers = (uint)reader.GetInt64(2),
-                    DisplayName = reader.GetString(3),
+                    // The seeded default rows fill description only, so their display_name is NULL.
+                    DisplayName = reader.IsDBNull(3) ? "" : reader.GetString(3),
                     IsEnabled = reader.GetInt32(4) == 1
                 };
             }

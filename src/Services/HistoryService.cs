@@ -208,9 +208,8 @@ public class HistoryService : IHistoryService, IDisposable
 
         foreach (var record in records)
         {
-            // Only the two text fields go through EscapeCsv; mode and target app are quoted raw,
-            // so a double quote in them breaks the row.
-            sb.AppendLine($"\"{record.CreatedAt:yyyy-MM-dd HH:mm:ss}\",\"{record.Mode}\",\"{EscapeCsv(record.OriginalText)}\",\"{EscapeCsv(record.PolishedText)}\",\"{record.TargetApp}\",{(record.UsedCloud ? "是" : "否")}");
+            // Every text field goes through EscapeCsv; window titles in target app can hold quotes.
+            sb.AppendLine($"\"{record.CreatedAt:yyyy-MM-dd HH:mm:ss}\",\"{EscapeCsv(record.Mode)}\",\"{EscapeCsv(record.OriginalText)}\",\"{EscapeCsv(record.PolishedText)}\",\"{EscapeCsv(record.TargetApp)}\",{(record.UsedCloud ? "是" : "否")}");
         }
 
         return sb.ToString();
@@ -242,8 +241,9 @@ public class HistoryService : IHistoryService, IDisposable
         {
             Id = reader.GetInt64(0),
             OriginalText = reader.GetString(1),
-            PolishedText = reader.GetString(2),
-            Mode = reader.GetString(3),
+            // Both are nullable columns, and rows migrated from the old table can hold NULL.
+            PolishedText = reader.IsDBNull(2) ? "" : reader.GetString(2),
+            Mode = reader.IsDBNull(3) ? "" : reader.GetString(3),
             CreatedAt = DateTime.Parse(reader.GetString(4)),
             TargetApp = reader.IsDBNull(5) ? "" : reader.GetString(5),
             AudioDuration = reader.IsDBNull(6) ? 0 : reader.GetDouble(6),
