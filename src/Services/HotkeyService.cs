@@ -14,7 +14,9 @@ public class HotkeyService : IHotkeyService, IDisposable
     private const int WM_HOTKEY = 0x0312;
     private const int VK_F1 = 0x70;
     private const int VK_CAPITAL = 0x14; // CapsLock
-    private const int VK_CONTROL = 0x11; // Ctrl
+    // The low-level hook reports left and right Ctrl by their own codes, never VK_CONTROL (0x11).
+    private const int VK_LCONTROL = 0xA2;
+    private const int VK_RCONTROL = 0xA3;
 
     // Modifier flags
     public const uint MOD_NONE = 0x0000;
@@ -49,6 +51,7 @@ public class HotkeyService : IHotkeyService, IDisposable
     private const int WH_KEYBOARD_LL = 13;
     private const int WM_KEYDOWN = 0x0100;
     private const int WM_KEYUP = 0x0101;
+    private const int WM_SYSKEYUP = 0x0105;
 
     public event EventHandler<int>? OnHotkeyPressed;
     public event EventHandler? OnCapsLockLongPress;
@@ -72,6 +75,7 @@ public class HotkeyService : IHotkeyService, IDisposable
 
     // Ctrl 双击检测
     private DateTime _lastCtrlPressTime = DateTime.MinValue;
+    private bool _isCtrlDown = false;
     /// <summary>
     /// Two Ctrl key-downs closer than this count as a double press.
     /// </summary>
@@ -186,13 +190,17 @@ public class HotkeyService : IHotkeyService, IDisposable
             }
 
             // Ctrl 键 - 双击检测
-            if (vkCode == VK_CONTROL && wParam == WM_KEYDOWN)
+            if ((vkCode == VK_LCONTROL || vkCode == VK_RCONTROL) && (wParam == WM_KEYUP || wParam == WM_SYSKEYUP))
             {
+                _isCtrlDown = false;
+            }
+            // Auto-repeat of a held Ctrl sends more key-downs; only the first after a key-up counts.
+            else if ((vkCode == VK_LCONTROL || vkCode == VK_RCONTROL) && wParam == WM_KEYDOWN && !_isCtrlDown)
+            {
+                _isCtrlDown = true;
                 var now = DateTime.Now;
                 var timeSinceLast = (now - _lastCtrlPressTime).TotalMilliseconds;
 
-                // Held-Ctrl auto-repeat also sends key-downs, so holding Ctrl past the threshold
-                // can count as a double press.
                 if (timeSinceLast < DOUBLE_CLICK_THRESHOLD_MS)
                 {
                     // 双击 Ctrl
