@@ -123,13 +123,13 @@ namespace SpeakWise.Services
                         var processName = GetProcessName(processId);
                     }
                     
-                    // This is set only after every session has been processed. If any session
-                    // throws, ducking stays false even though some sessions may already be
-                    // lowered.
                     _isDucking = true;
                 }
                 catch (Exception)
                 {
+                    // A session that throws stops the loop with the sessions before it already
+                    // lowered; ducking is marked active so StopDucking restores what was captured.
+                    _isDucking = _originalVolumes.Count > 0;
                 }
             }
         }
