@@ -10,7 +10,7 @@ namespace SpeakWise.Services
     /// <summary>
     /// Holds the file config (appsettings.json) and the user settings. User settings are stored in
     /// the database as string key/value pairs, and the file's UserPreferences only seeds them while
-    /// the table is empty.
+    /// the table holds none of this class's keys.
     /// </summary>
     public class ConfigService
     {
@@ -64,12 +64,12 @@ namespace SpeakWise.Services
                 // already in place.
                 var settings = AppDatabase.Instance.GetAllSettingsAsync().GetAwaiter().GetResult();
                 
-                // An empty table is treated as a first run. Settings then come from
-                // appsettings.json, or from UserSettings defaults, instead of the per-key defaults
-                // below.
-                if (settings.Count == 0)
+                // A table without any of this class's keys (one per UserSettings property) is a
+                // first run: AppDatabase seeds its defaults under other names. Settings then come
+                // from appsettings.json, or from UserSettings defaults, instead of the per-key
+                // defaults below.
+                if (!typeof(UserSettings).GetProperties().Any(p => settings.ContainsKey(p.Name)))
                 {
-                    
                     _userSettings = _config.UserPreferences ?? new UserSettings();
                     return;
                 }
@@ -109,7 +109,7 @@ namespace SpeakWise.Services
             }
             catch (Exception)
             {
-                // Any database failure falls back the same way as an empty table.
+                // Any database failure falls back the same way as a first run.
                 _userSettings = _config.UserPreferences ?? new UserSettings();
             }
         }
