@@ -152,8 +152,8 @@ public class HotkeyService : IHotkeyService, IDisposable
     /// </summary>
     private nint KeyboardHookCallback(int nCode, nint wParam, nint lParam)
     {
-        // Keys this program injects itself (LLKHF_INJECTED in the flags at offset 8), such as the
-        // refine key handed back when nothing is selected, are passed on, or they would fire again.
+        // Injected keys (LLKHF_INJECTED in the flags at offset 8), such as the refine key this
+        // program hands back when nothing is selected, are passed on, or they would fire again.
         if (nCode >= 0 && (Marshal.ReadInt32(lParam, 8) & 0x10) == 0)
         {
             // The first field of the low-level keyboard data in lParam is the virtual-key code.
