@@ -6,7 +6,11 @@ namespace SpeakWise.Tests;
 
 public class ServicesTests
 {
-    public ServicesTests() => File.Delete(new HotwordsService().GetHotwordsFilePath());
+    public ServicesTests()
+    {
+        Directory.CreateDirectory(ConfigService.UserDataPath);
+        File.Delete(new HotwordsService().GetHotwordsFilePath());
+    }
 
     [Fact]
     public void Ide_DetectedWithFlags_LanguageFromTitle_LeftOnOtherProcess()
