@@ -8,30 +8,23 @@ public class ConfigServiceTests
 {
     public ConfigServiceTests() => TestDb.Reset();
 
-    private static ConfigService Fresh()
-    {
-        var config = new ConfigService();
-        config.Load();
-        return config;
-    }
-
     [Fact]
     public void ChosenMode_ComesBackAsDefaultMode()
     {
-        Fresh().SetDefaultMode(SpeakMode.Translate);
+        TestDb.LoadedConfig().SetDefaultMode(SpeakMode.Translate);
 
-        Assert.Equal(SpeakMode.Translate, Fresh().GetDefaultMode());
+        Assert.Equal(SpeakMode.Translate, TestDb.LoadedConfig().GetDefaultMode());
     }
 
     [Fact]
     public void ByokKey_IsStoredEncrypted_AndComesBackAsGiven()
     {
-        Fresh().SetByokConfig(true, "sk-secret", "http://127.0.0.1:9/v1", "m1");
+        TestDb.LoadedConfig().SetByokConfig(true, "sk-secret", "http://127.0.0.1:9/v1", "m1");
 
         var stored = AppDatabase.Instance.GetSettingAsync("ByokApiKey").GetAwaiter().GetResult();
         Assert.DoesNotContain("sk-secret", stored);
 
-        var channel = Fresh().GetLlmChannelConfig();
+        var channel = TestDb.LoadedConfig().GetLlmChannelConfig();
         Assert.Equal(LlmChannel.Byok, channel.Channel);
         Assert.Equal("sk-secret", channel.ApiKey);
         Assert.Equal("http://127.0.0.1:9/v1", channel.Endpoint);
@@ -41,12 +34,12 @@ public class ConfigServiceTests
     [Fact]
     public void CustomPrompt_SurvivesReload_AndResetRestoresBuiltIn()
     {
-        Fresh().SetCustomPrompt("Formal", "我的提示词");
-        var config = Fresh();
+        TestDb.LoadedConfig().SetCustomPrompt("Formal", "我的提示词");
+        var config = TestDb.LoadedConfig();
         Assert.Equal("我的提示词", config.GetCustomPrompt("Formal"));
 
         config.ResetPromptToDefault("Formal");
 
-        Assert.Equal(ConfigService.GetDefaultPrompt("Formal"), Fresh().GetCustomPrompt("Formal"));
+        Assert.Equal(ConfigService.GetDefaultPrompt("Formal"), TestDb.LoadedConfig().GetCustomPrompt("Formal"));
     }
 }

@@ -125,14 +125,12 @@ public class DataTests
         File.WriteAllText(path, """{ "UserPreferences": { "DefaultMode": "Formal", "EnableSound": false } }""");
         try
         {
-            var config = new ConfigService();
-            config.Load();
+            var config = TestDb.LoadedConfig();
             Assert.Equal(SpeakMode.Formal, config.GetDefaultMode());
             Assert.False(config.IsSoundEnabled());
 
             config.SetSoundEnabled(true);
-            var again = new ConfigService();
-            again.Load();
+            var again = TestDb.LoadedConfig();
             Assert.Equal(SpeakMode.Formal, again.GetDefaultMode());
             Assert.True(again.IsSoundEnabled());
         }

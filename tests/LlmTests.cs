@@ -11,13 +11,6 @@ public class LlmTests
 {
     public LlmTests() => TestDb.Reset();
 
-    private static ConfigService Config()
-    {
-        var config = new ConfigService();
-        config.Load();
-        return config;
-    }
-
     private static LlmStandInServer Server(int quota)
     {
         var server = new LlmStandInServer(quota);
@@ -34,7 +27,7 @@ public class LlmTests
 
     private static Task<LlmStrategyService> Gateway(LlmStandInServer server)
     {
-        var config = Config();
+        var config = TestDb.LoadedConfig();
         config.SetGatewayEndpoint(server.BaseUrl);
         return Strategy(config);
     }
@@ -62,7 +55,7 @@ public class LlmTests
     public async Task Byok_StreamsReply_WithPromptsFromSettings_AndReportsServerError()
     {
         using var server = Server(5);
-        var config = Config();
+        var config = TestDb.LoadedConfig();
         config.SetByokConfig(true, LlmStandInServer.ApiKey, server.BaseUrl, "m1");
         config.SetCustomPrompt("Formal", "我的正式提示词");
         var qwen = new QwenCloudService();

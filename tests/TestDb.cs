@@ -18,4 +18,14 @@ public static class TestDb
         SqliteConnection.ClearAllPools();
         File.Delete(Path);
     }
+
+    /// <summary>
+    /// A ConfigService loaded as App loads it at start.
+    /// </summary>
+    public static ConfigService LoadedConfig()
+    {
+        var config = new ConfigService();
+        config.Load();
+        return config;
+    }
 }

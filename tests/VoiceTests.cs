@@ -88,8 +88,7 @@ public class VoiceTests : IDisposable
     [Fact]
     public void WhisperGain_AppliesOnlyWhileWhisperModeIsOn()
     {
-        var config = new ConfigService();
-        config.Load();
+        var config = TestDb.LoadedConfig();
         config.UserSettings.WhisperGain = 2.0;
         var whisper = new WhisperModeService(config);
         var samples = new[] { 0.1f, -0.2f, 0.6f };

@@ -6,9 +6,6 @@ namespace SherpaOnnx;
 public class SpeakerEmbeddingExtractorConfig
 {
     public string Model { get; set; } = "";
-    public int NumThreads { get; set; } = 1;
-    public int Debug { get; set; }
-    public string Provider { get; set; } = "cpu";
 }
 
 public class SpeakerEmbeddingExtractor : IDisposable
@@ -25,11 +22,9 @@ public class SpeakerEmbeddingExtractor : IDisposable
     /// <summary>
     /// Length of every embedding: one value per frequency bin below Nyquist.
     /// </summary>
-    public int Dim => FrameLength / 2;
+    private const int Dim = FrameLength / 2;
 
     public OnlineStream CreateStream() => new();
-
-    public bool IsReady(OnlineStream stream) => stream.IsInputFinished && stream.GetSamples().Length >= FrameLength;
 
     public float[] Compute(OnlineStream stream)
     {
