@@ -22,6 +22,7 @@ namespace SpeakWise.Views;
 public partial class FloatingBar : Window
 {
     private const int WS_EX_TRANSPARENT = 0x00000020;
+    private const int WS_EX_NOACTIVATE = 0x08000000;
     private const int GWL_EXSTYLE = -20;
     
     [DllImport("user32.dll")]
@@ -186,6 +187,9 @@ public partial class FloatingBar : Window
             }
         }
 
+        // 双击的第二次按下不算拖动，否则松开时的 OnUserDragged 会撤销双击的恢复跟随
+        if (e.ClickCount > 1) return;
+
         // 清除动画锁定，允许手动拖动
         BeginAnimation(TopProperty, null);
         BeginAnimation(LeftProperty, null);
@@ -221,6 +225,14 @@ public partial class FloatingBar : Window
             // 通知拖动完成，用于保存位置
             OnUserDragged?.Invoke(this, EventArgs.Empty);
         }
+    }
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        // 点击悬浮条不抢焦点，输出目标仍是用户正在输入的窗口
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_NOACTIVATE);
     }
 
     protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
