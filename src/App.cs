@@ -474,8 +474,15 @@ namespace SpeakWise
                 _caretTracking = new CaretTrackingService();
                 _caretTracking.CaretPositionChanged += (s, caretPos) =>
                 {
+                    // 光标是物理像素，窗口位置是设备无关单位
+                    var source = PresentationSource.FromVisual(_floatingBar);
+                    if (source?.CompositionTarget != null)
+                        caretPos = source.CompositionTarget.TransformFromDevice.Transform(caretPos);
                     var barSize = new Size(_floatingBar.ActualWidth, _floatingBar.ActualHeight);
                     var position = _caretTracking.CalculateFloatingBarPosition(caretPos, barSize, SystemParameters.WorkArea);
+                    // 高度动画会锁住 Top，先清除
+                    _floatingBar.BeginAnimation(Window.TopProperty, null);
+                    _floatingBar.BeginAnimation(Window.LeftProperty, null);
                     _floatingBar.Left = position.X;
                     _floatingBar.Top = position.Y;
                 };
@@ -866,6 +873,9 @@ namespace SpeakWise
         private DateTime _lastF1PressTime = DateTime.MinValue;
         private const int F1_DEBOUNCE_MS = 500;
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern short GetAsyncKeyState(int vKey);
+
         private async void OnF1Pressed()
         {
             if (_floatingBar == null || _viewModel == null) 
@@ -920,7 +930,8 @@ namespace SpeakWise
             _floatingBar!.ResetVoiceLockState();
             if (_voiceGateService != null)
             {
-                _voiceGateService.IsShiftBypass = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0;
+                // 用户在其他窗口输入，本程序的键盘状态不更新，需读取 Shift 的物理状态
+                _voiceGateService.IsShiftBypass = GetAsyncKeyState(0x10) < 0;
             }
 
             _soundService?.PlayStartSound();
@@ -1019,8 +1030,14 @@ namespace SpeakWise
                 if (usedLlm)
                 {
                     _llmService.OnTokenGenerated += OnLlmTokenGenerated;
-                    polishedText = await _llmService!.PolishTextAsync(rawText, _viewModel.CurrentMode, _processingCts.Token);
-                    _llmService!.OnTokenGenerated -= OnLlmTokenGenerated;
+                    try
+                    {
+                        polishedText = await _llmService!.PolishTextAsync(rawText, _viewModel.CurrentMode, _processingCts.Token);
+                    }
+                    finally
+                    {
+                        _llmService!.OnTokenGenerated -= OnLlmTokenGenerated;
+                    }
                 }
                 else
                 {
@@ -1031,6 +1048,7 @@ namespace SpeakWise
 
                 if (_processingCts.IsCancellationRequested)
                 {
+                    _audioDuckingService?.StopDucking();
                     return;
                 }
 
@@ -1321,6 +1339,8 @@ namespace SpeakWise
                 }
 
                 var polishedText = await _llmService.PolishTextAsync(selectedText, targetMode);
+                // Esc 已取消润色
+                if (_viewModel.CurrentState != AppState.Processing) return;
 
                 bool replaceSuccess = await _inputService.ReplaceSelectedTextAsync(polishedText);
 
