@@ -17,7 +17,8 @@ namespace SpeakWise.Services
         private Timer? _timer;
         private int _lastWarning;
 
-        public int MaxDurationSeconds { get; set; } = 60;
+        // 与识别器的最长单句 30 秒一致
+        public int MaxDurationSeconds { get; set; } = 30;
 
         public double CurrentDurationSeconds => _stopwatch.Elapsed.TotalSeconds;
 
