@@ -721,6 +721,8 @@ namespace SpeakWise
                     if (_llmService != null && _llmService.IsModelLoaded)
                     {
                         await _llmService.UnloadModelAsync();
+                        // 下次口述时重新加载
+                        _llmLoadRequested = false;
                         MemoryWatchdog.ForceGarbageCollection();
                     }
                 });
@@ -728,11 +730,12 @@ namespace SpeakWise
 
             _memoryWatchdog.OnMemoryPanic += (s, args) =>
             {
-                Dispatcher.Invoke(() =>
+                Dispatcher.InvokeAsync(async () =>
                 {
                     if (_llmService != null && _llmService.IsModelLoaded)
                     {
-                        _llmService.UnloadModelAsync();
+                        await _llmService.UnloadModelAsync();
+                        _llmLoadRequested = false;
                     }
                     
                     _viewModel!.CurrentMode = SpeakMode.Raw;
@@ -990,7 +993,15 @@ namespace SpeakWise
                 string outputText;
                 if (_llmService != null)
                 {
-                    outputText = await _llmService.PolishTextAsync(rawText, SpeakMode.Raw);
+                    try
+                    {
+                        outputText = await _llmService.PolishTextAsync(rawText, SpeakMode.Raw);
+                    }
+                    catch (Exception)
+                    {
+                        // 极速模式不依赖 AI，调用失败时直接输出原文
+                        outputText = rawText;
+                    }
                 }
                 else
                 {

@@ -69,7 +69,9 @@ public class OrganicBorder : Grid
         _glowBorder2 = new Border { CornerRadius = new CornerRadius(CornerRadius), Background = _gradientBrush2, Opacity = MinOpacity * 0.6, Effect = new BlurEffect { Radius = MinBlurRadius * 1.5, RenderingBias = RenderingBias.Performance } };
         Children.Add(_glowBorder2);
         Children.Add(_glowBorder);
-        CompositionTarget.Rendering += OnRendering;
+        // The static Rendering event would keep the control alive, so it is held only while loaded.
+        Loaded += (s, e) => { CompositionTarget.Rendering -= OnRendering; CompositionTarget.Rendering += OnRendering; };
+        Unloaded += (s, e) => CompositionTarget.Rendering -= OnRendering;
     }
 
     private LinearGradientBrush CreateGradientBrush(double offsetProgress)
@@ -79,9 +81,10 @@ public class OrganicBorder : Grid
         for (int i = 0; i < colors.Length; i++)
         {
             double offset = (double)i / (colors.Length - 1);
-            // Wrapping with % 1.0 puts the last stop on top of the first: with six colours and a
-            // 0.5 shift, offsets 0.5, 0.7, 0.9, 0.1, 0.3 and 0.0 result, two colours sharing 0.0.
-            offset = (offset + offsetProgress) % 1.0;
+            // Offsets past 1.0 wrap, but the closing stop stays at 1.0: with six colours and a
+            // 0.5 shift, offsets 0.5, 0.7, 0.9, 0.1, 0.3 and 0.5 result.
+            offset += offsetProgress;
+            if (offset > 1.0) offset -= 1.0;
             brush.GradientStops.Add(new GradientStop(colors[i], offset));
         }
         // Stops are sorted by offset after wrapping, so the collection the brush gets is in
@@ -138,8 +141,8 @@ public class OrganicBorder : Grid
     }
 
     /// <summary>
-    /// Rendering stops advancing the angle, but the handler stays attached; it is removed only by
-    /// the finaliser.
+    /// Rendering stops advancing the angle, but the handler stays attached until the control is
+    /// unloaded.
     /// </summary>
     public void StopAnimation() { _isAnimating = false; AnimateOpacity(0); }
     public void SetIntensity(float normalizedVolume) => Intensity = normalizedVolume;
@@ -174,11 +177,11 @@ public class OrganicBorder : Grid
     private void UpdateIntensityEffects(double intensity)
     {
         double targetOpacity = CalculateOpacity(intensity);
-        // Setting Opacity directly has no visible effect while the opacity animation from
-        // AnimateOpacity still holds the property, because an animated value overrides a local
-        // one.
+        // An animated value overrides a local one, so while the glow is animating the held
+        // opacity animation is replaced by one toward the new target.
         _glowBorder.Opacity = targetOpacity;
         _glowBorder2.Opacity = targetOpacity * 0.6;
+        if (_isAnimating) AnimateOpacity(targetOpacity);
 
         // Blur grows linearly from 15 at intensity 0 to 35 at 1; the back layer always uses 1.5
         // times this.
@@ -215,7 +218,8 @@ public class OrganicBorder : Grid
         for (int i = 0; i < colors.Length; i++)
         {
             double offset = (double)i / (colors.Length - 1);
-            offset = (offset + offsetProgress) % 1.0;
+            offset += offsetProgress;
+            if (offset > 1.0) offset -= 1.0;
             brush.GradientStops.Add(new GradientStop(colors[i], offset));
         }
         var sorted = brush.GradientStops.OrderBy(s => s.Offset).ToList();

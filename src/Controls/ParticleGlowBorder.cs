@@ -148,7 +148,7 @@ public class ParticleGlowBorder : Canvas
             Shape = ellipse,
             Progress = startProgress,
             Size = size,
-            MaxOpacity = 0.6 + _random.NextDouble() * 0.4
+            MaxOpacity = _baseMaxOpacity + _random.NextDouble() * 0.4
         };
 
         // 初始位置

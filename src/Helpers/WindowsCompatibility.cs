@@ -13,7 +13,7 @@ namespace SpeakWise.Helpers
         /// Field layout must match the native OSVERSIONINFOEXW structure, since RtlGetVersion fills
         /// it by reference.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct OSVERSIONINFOEX
         {
             public int dwOSVersionInfoSize;

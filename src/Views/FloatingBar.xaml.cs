@@ -190,9 +190,12 @@ public partial class FloatingBar : Window
         // 双击的第二次按下不算拖动，否则松开时的 OnUserDragged 会撤销双击的恢复跟随
         if (e.ClickCount > 1) return;
 
-        // 清除动画锁定，允许手动拖动
+        // 清除动画锁定，允许手动拖动；清除后基值会回到动画前，所以先记下当前位置再写回
+        double top = Top, left = Left;
         BeginAnimation(TopProperty, null);
         BeginAnimation(LeftProperty, null);
+        Top = top;
+        Left = left;
 
         _isDragging = true;
         // The point is relative to the window, and the window moves with the mouse. Measuring each
