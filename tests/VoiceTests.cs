@@ -64,6 +64,11 @@ public class VoiceTests : IDisposable
         var owner = RunSession(gate, Voice(120, 1.0, 4));
         Assert.True(owner.IsAllowed);
 
+        // The shortest gate length still gives the extractor the one second it needs.
+        gate.GateAudioDuration = 0.5f;
+        Assert.True(RunSession(gate, Voice(120, 1.0, 9)).IsAllowed);
+        gate.GateAudioDuration = 1.2f;
+
         var stranger = RunSession(gate, Voice(215, 0.3, 5));
         Assert.False(stranger.IsAllowed);
         Assert.False(string.IsNullOrEmpty(stranger.RejectReason));

@@ -65,13 +65,16 @@ namespace SpeakWise.Services
         /// </summary>
         public void StartDucking()
         {
-            // This check runs outside the lock, so two concurrent callers can both pass it; the
-            // lock below only serialises them.
             if (!IsEnabled || _isDucking || _deviceEnumerator == null)
                 return;
 
             lock (_lock)
             {
+                // Checked again under the lock: a concurrent caller may have started ducking, and
+                // capturing again would save the ducked volumes as the originals.
+                if (_isDucking)
+                    return;
+
                 try
                 {
                     // Clear previous state
@@ -79,14 +82,14 @@ namespace SpeakWise.Services
                     _originalMuteStates.Clear();
                     
                     // Get default audio device
-                    var device = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    using var device = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     var sessionManager = device.AudioSessionManager;
                     var sessions = sessionManager.Sessions;
                     
                     // Iterate through all audio sessions
                     for (int i = 0; i < sessions.Count; i++)
                     {
-                        var session = sessions[i];
+                        using var session = sessions[i];
                         // Process ID 0 is skipped below, since it cannot be tied to an application
                         // that was ducked.
                         var processId = (int)session.GetProcessID;
@@ -205,7 +208,7 @@ namespace SpeakWise.Services
                     // A fresh enumerator is used on each attempt so that a default device that
                     // changed or reset between attempts is picked up.
                     using var deviceEnumerator = new MMDeviceEnumerator();
-                    var device = deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    using var device = deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     var sessionManager = device.AudioSessionManager;
                     var sessions = sessionManager.Sessions;
                     
@@ -213,7 +216,7 @@ namespace SpeakWise.Services
                     {
                         try
                         {
-                            var session = sessions[i];
+                            using var session = sessions[i];
                             var processId = (int)session.GetProcessID;
                             
                             // Skip if this process wasn't in our original state

@@ -19,6 +19,7 @@ namespace SpeakWise.Services
         private string? _currentFilePath;
         private bool _isPlaying;
         private bool _isPaused;
+        private int _progressLoopId;
 
         /// <summary>
         /// Event raised when playback state changes
@@ -253,8 +254,10 @@ namespace SpeakWise.Services
         /// </summary>
         private async Task UpdateProgressAsync()
         {
-            // These fields are not synchronised; the loop just rereads them every 100 ms.
-            while (_isPlaying && !_isPaused && _audioReader != null)
+            // These fields are not synchronised; the loop just rereads them every 100 ms. A newer
+            // loop, started by the next Play or Resume, ends this one.
+            int loopId = ++_progressLoopId;
+            while (loopId == _progressLoopId && _isPlaying && !_isPaused && _audioReader != null)
             {
                 OnProgressChanged?.Invoke(this, Progress);
                 await Task.Delay(100); // Update every 100ms

@@ -128,12 +128,12 @@ namespace SpeakWise.Services
                 version = "1.5.0"
             };
 
-            var content = new StringContent(
+            using var content = new StringContent(
                 JsonSerializer.Serialize(request),
                 System.Text.Encoding.UTF8,
                 "application/json");
 
-            var response = await _httpClient.PostAsync(
+            using var response = await _httpClient.PostAsync(
                 $"{_gatewayEndpoint}/polish",
                 content,
                 cancellationToken);

@@ -170,7 +170,7 @@ public class HotkeyService : IHotkeyService, IDisposable
                     _capsLockPressTime = DateTime.Now;
 
                     // 启动长按检测定时器
-                    _capsLockTimer?.Stop();
+                    _capsLockTimer?.Dispose();
                     _capsLockTimer = new System.Timers.Timer(LONG_PRESS_THRESHOLD_MS);
                     // The timer fires on a thread-pool thread, so OnCapsLockLongPress subscribers
                     // run off the UI thread.
@@ -298,7 +298,8 @@ public class HotkeyService : IHotkeyService, IDisposable
 
     public bool RegisterHotkey(int id, uint key, uint modifiers)
     {
-        return RegisterHotKey(_windowHandle, id, modifiers, key);
+        // Tracked with an empty action, so unregister-all and Dispose release it too.
+        return RegisterHotkey(id, key, modifiers, () => { });
     }
 
     public bool RegisterHotkey(int id, uint key, uint modifiers, Action callback)

@@ -20,6 +20,7 @@ public class SherpaAsrService : IAsrService, IDisposable
     private IRecordingTimeoutService? _timeoutService;
     private IWhisperModeService? _whisperModeService;
     private bool _isGateBlocked; // 声纹验证未通过，不推送文本
+    private Task? _recognitionTask;
 
     // 音频参数
     private const int SampleRate = 16000;
@@ -84,6 +85,7 @@ public class SherpaAsrService : IAsrService, IDisposable
 
         Initialize();
 
+        _stream?.Dispose();
         _stream = _recognizer!.CreateStream();
         _currentText = string.Empty;
         _isRecording = true;
@@ -103,6 +105,7 @@ public class SherpaAsrService : IAsrService, IDisposable
             _timeoutService.Start();
         }
 
+        _waveIn?.Dispose();
         _waveIn = new WaveInEvent
         {
             WaveFormat = new WaveFormat(SampleRate, BitsPerSample, Channels),
@@ -115,7 +118,7 @@ public class SherpaAsrService : IAsrService, IDisposable
         _waveIn.StartRecording();
 
         // 后台线程处理识别
-        _ = Task.Run(ProcessRecognitionAsync);
+        _recognitionTask = Task.Run(ProcessRecognitionAsync);
 
         await Task.CompletedTask;
     }
@@ -218,8 +221,8 @@ public class SherpaAsrService : IAsrService, IDisposable
                 }
             }
 
-            // 检查端点
-            if (_recognizer.IsEndpoint(_stream))
+            // 检查端点；与停止识别争用，先把 _isRecording 置 false 的一方负责最终结果
+            if (_recognizer.IsEndpoint(_stream) && Interlocked.Exchange(ref _isRecording, false))
             {
                 var finalText = _currentText;
 
@@ -275,7 +278,10 @@ public class SherpaAsrService : IAsrService, IDisposable
 
         await Task.Delay(150);
 
-        _isRecording = false;
+        // 等待期间已检测到端点：最终结果已由后台循环发出
+        if (!Interlocked.Exchange(ref _isRecording, false)) return;
+        // 等后台循环退出，避免两个线程同时解码同一个流
+        if (_recognitionTask != null) await _recognitionTask;
 
         // 送入剩余的帧并解码最后一批
         if (_stream != null && _recognizer != null)
@@ -298,11 +304,13 @@ public class SherpaAsrService : IAsrService, IDisposable
         }
     }
 
-    private void OnRecordingStopped(object? sender, StoppedEventArgs e)
+    private async void OnRecordingStopped(object? sender, StoppedEventArgs e)
     {
         if (e.Exception != null)
         {
-            // 录音错误，忽略
+            // 录音错误（如麦克风拔出）：像语音结束一样交出已识别的文本
+            await StopRecognitionAsync();
+            OnSpeechEnd?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -110,8 +110,16 @@ public class UndoService : IUndoService
             return false;
         }
 
-        var record = _undoStack.Pop();
+        // 撤回成功后才出栈，失败时记录仍在
+        var record = _undoStack.Peek();
         var currentHwnd = GetForegroundWindow();
+
+        // 焦点已换到别的窗口：退格会删掉那里无关的文字，不撤回
+        if (currentHwnd != record.TargetWindow)
+        {
+            OnUndoCompleted?.Invoke(this, new UndoEventArgs(record.OutputText, 0, false));
+            return false;
+        }
 
         // 删除当前显示的版本长度
         int charCount = _isShowingPolished
@@ -121,6 +129,7 @@ public class UndoService : IUndoService
         try
         {
             await _inputService.UndoLastInputAsync(charCount);
+            _undoStack.Pop();
             
             OnUndoCompleted?.Invoke(this, new UndoEventArgs(
                 record.OutputText, charCount, true));
@@ -157,6 +166,8 @@ public class UndoService : IUndoService
         var record = _undoStack.Peek();
         if (record.OriginalText == record.OutputText)
             return null; // 无变化，跳过
+        if (GetForegroundWindow() != record.TargetWindow)
+            return null; // 焦点已换到别的窗口
 
         var currentText = _isShowingPolished ? record.OutputText : record.OriginalText;
         var targetText = _isShowingPolished ? record.OriginalText : record.OutputText;

@@ -16,6 +16,7 @@ public class VoiceGateService : IVoiceGateService, IDisposable
     private bool _isCurrentSessionVerified = false;  // 本次会话已验证通过
     private bool _isShiftBypass = false;  // Shift 绕过标志
     private bool _hasTriggeredGate = false; // 是否已触发门禁验证
+    private int _sessionId; // 每次会话递增，丢弃上一会话迟到的验证结果
 
     // 累积的音频缓冲区（仅用于门禁验证计算）
     private readonly List<float> _audioBuffer = new();
@@ -44,7 +45,8 @@ public class VoiceGateService : IVoiceGateService, IDisposable
     public float GateAudioDuration
     {
         get => _gateAudioDuration;
-        set => _gateAudioDuration = Math.Clamp(value, 0.5f, 2.0f);
+        // 声纹提取至少需要 1 秒音频，更短的门禁音频会让每次验证都失败
+        set => _gateAudioDuration = Math.Clamp(value, 1.0f, 2.0f);
     }
 
     /// <summary>
@@ -62,6 +64,7 @@ public class VoiceGateService : IVoiceGateService, IDisposable
         lock (_bufferLock)
         {
             _audioBuffer.Clear();
+            _sessionId++;
             _isInSession = true;
             _isPendingVerification = false;
             _isCurrentSessionVerified = false;
@@ -132,7 +135,8 @@ public class VoiceGateService : IVoiceGateService, IDisposable
                 var gateAudio = _audioBuffer.Take(gateSamples).ToArray();
 
                 // 在后台线程执行声纹验证
-                Task.Run(async () => await PerformVerificationAsync(gateAudio));
+                var sessionId = _sessionId;
+                Task.Run(async () => await PerformVerificationAsync(gateAudio, sessionId));
             }
         }
     }
@@ -140,11 +144,12 @@ public class VoiceGateService : IVoiceGateService, IDisposable
     /// <summary>
     /// 执行声纹验证（仅用于门禁判定，不拼接存储音频）
     /// </summary>
-    private async Task PerformVerificationAsync(float[] audioSamples)
+    private async Task PerformVerificationAsync(float[] audioSamples, int sessionId)
     {
         try
         {
             var (isOwner, score) = _voiceprintService.VerifySpeakerWithScore(audioSamples);
+            if (sessionId != _sessionId) return;
 
             _isPendingVerification = false;
 
@@ -173,6 +178,7 @@ public class VoiceGateService : IVoiceGateService, IDisposable
         }
         catch (Exception ex)
         {
+            if (sessionId != _sessionId) return;
             _isPendingVerification = false;
             _isCurrentSessionVerified = false;  // 异常时不放行，整段作废
             OnGateResult?.Invoke(this, new VoiceGateResult
