@@ -281,13 +281,12 @@ namespace SpeakWise
             var f1Binding = _hotkeyConfigService.GetBinding(HotkeyAction.ToggleRecording);
             if (f1Binding != null && f1Binding.Key != 0)
             {
-                bool registered = _hotkeyService.RegisterHotkey(1, f1Binding.Key, f1Binding.Modifiers, OnF1Pressed);
+                bool registered = _hotkeyService.RegisterHotkey(HotkeyIds.F1_Activate, f1Binding.Key, f1Binding.Modifiers, OnF1Pressed);
                 if (!registered)
                 {
-                    // 0x70 = VK_F1
-                    if (f1Binding.Key == 0x70 && f1Binding.Modifiers == 0)
+                    if (f1Binding.Key == VirtualKeys.VK_F1 && f1Binding.Modifiers == 0)
                     {
-                        bool fallbackRegistered = _hotkeyService.RegisterHotkey(1, 0x70, 0x0002, OnF1Pressed);
+                        bool fallbackRegistered = _hotkeyService.RegisterHotkey(HotkeyIds.F1_Activate, VirtualKeys.VK_F1, HotkeyService.MOD_CONTROL, OnF1Pressed);
                         if (fallbackRegistered)
                         {
                             MessageBox.Show("F1 被占用，已改用 Ctrl+F1 作为快捷键", "言之",
@@ -312,7 +311,7 @@ namespace SpeakWise
             var ctrlShiftZBinding = _hotkeyConfigService.GetBinding(HotkeyAction.RedoRecording);
             if (ctrlShiftZBinding != null && ctrlShiftZBinding.Key != 0)
             {
-                _hotkeyService.RegisterHotkey(4, ctrlShiftZBinding.Key, ctrlShiftZBinding.Modifiers, OnCtrlShiftZPressed);
+                _hotkeyService.RegisterHotkey(HotkeyIds.CtrlShiftZ_Redo, ctrlShiftZBinding.Key, ctrlShiftZBinding.Modifiers, OnCtrlShiftZPressed);
             }
 
             var f2Binding = _hotkeyConfigService.GetBinding(HotkeyAction.RefineSelection);

@@ -18,11 +18,11 @@ public class HotkeyConfigService : IHotkeyConfigService
         // 定义默认快捷键：F1 为录音切换
         _defaultBindings = new Dictionary<HotkeyAction, HotkeyBinding>
         {
-            [HotkeyAction.ToggleRecording] = new HotkeyBinding(0x70, HotkeyService.MOD_NONE, "F1"),
-            [HotkeyAction.Cancel] = new HotkeyBinding(0x1B, HotkeyService.MOD_NONE, "Esc"),
+            [HotkeyAction.ToggleRecording] = new HotkeyBinding(VirtualKeys.VK_F1, HotkeyService.MOD_NONE, "F1"),
+            [HotkeyAction.Cancel] = new HotkeyBinding(VirtualKeys.VK_ESCAPE, HotkeyService.MOD_NONE, "Esc"),
             [HotkeyAction.SwitchMode] = new HotkeyBinding(0, HotkeyService.MOD_NONE, "双击 Ctrl"),
-            [HotkeyAction.RedoRecording] = new HotkeyBinding((uint)'Z', HotkeyService.MOD_CONTROL | HotkeyService.MOD_SHIFT, "Ctrl+Shift+Z"),
-            [HotkeyAction.RefineSelection] = new HotkeyBinding(0x71, HotkeyService.MOD_CONTROL, "Ctrl+F2"),
+            [HotkeyAction.RedoRecording] = new HotkeyBinding(VirtualKeys.VK_Z, HotkeyService.MOD_CONTROL | HotkeyService.MOD_SHIFT, "Ctrl+Shift+Z"),
+            [HotkeyAction.RefineSelection] = new HotkeyBinding(VirtualKeys.VK_F2, HotkeyService.MOD_CONTROL, "Ctrl+F2"),
         };
 
         // 初始化为默认值

@@ -89,8 +89,8 @@ public class HotkeyService : IHotkeyService, IDisposable
     private delegate nint LowLevelKeyboardProc(int nCode, nint wParam, nint lParam);
     private LowLevelKeyboardProc? _keyboardProc;
 
-    private uint _cancelKeyCode = 0x1B; // ESC
-    private uint _refineKeyCode = 0x71; // F2
+    private uint _cancelKeyCode = VirtualKeys.VK_ESCAPE;
+    private uint _refineKeyCode = VirtualKeys.VK_F2;
 
     private Func<bool>? _shouldInterceptCancelKey;
     private uint _cancelKeyModifiers = 0;
