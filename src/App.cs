@@ -239,10 +239,9 @@ namespace SpeakWise
             _hotkeyConfigService = new HotkeyConfigService();
             _hotkeyConfigService.Load();
             
-            EventHandler<HotkeyChangedEventArgs> hotkeyChangedHandler = (s, args) =>
+            _hotkeyConfigService.OnHotkeyChanged += (s, args) =>
             {
             };
-            _hotkeyConfigService.OnHotkeyChanged += hotkeyChangedHandler;
 
             RegisterHotkeysFromConfig();
 
@@ -1163,8 +1162,6 @@ namespace SpeakWise
                 var currentWindow = _inputService.CurrentForegroundWindow;
                 if (_targetWindowHandle != IntPtr.Zero && currentWindow != _targetWindowHandle)
                 {
-                    string currentTitle = _inputService.GetWindowTitle(currentWindow);
-
                     System.Windows.Clipboard.SetText(text);
                     _floatingBar?.UpdateStreamingText("⚠️ 窗口已切换，文本已复制到剪贴板");
 

@@ -122,8 +122,6 @@ namespace SpeakWise.Services
                             // them to 0. Nothing clamps values below 0, so those raise the volume.
                             volumeControl.Volume = Math.Max(0, newVolume);
                         }
-                        
-                        var processName = GetProcessName(processId);
                     }
                     
                     _isDucking = true;
@@ -228,7 +226,6 @@ namespace SpeakWise.Services
                                 continue;
                             
                             var volumeControl = session.SimpleAudioVolume;
-                            var processName = GetProcessName(processId);
                             
                             // Restore mute state if we have it
                             // This MUST be done first, especially after forceful exits

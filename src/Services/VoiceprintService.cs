@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using SherpaOnnx;
-using SpeakWise.Services;
 
 namespace SpeakWise.Services;
 

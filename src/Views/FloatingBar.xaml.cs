@@ -143,7 +143,6 @@ public partial class FloatingBar : Window
 
     private void ApplyCompatibilitySettings()
     {
-        Helpers.WindowsCompatibility.GetRecommendedOpacity();
         // Adjust background opacity based on Windows version
         if (Helpers.WindowsCompatibility.IsWindows10)
         {
@@ -277,9 +276,7 @@ public partial class FloatingBar : Window
                 Header = $"{ModeIcons[mode]} {GetModeName(mode)}",
                 IsChecked = mode == _currentMode
             };
-            // The lambda gets its own copy of the value for each item.
-            var capturedMode = mode;
-            item.Click += (s, args) => SwitchMode(capturedMode);
+            item.Click += (s, args) => SwitchMode(mode);
             modeMenu.Items.Add(item);
         }
         contextMenu.Items.Add(modeMenu);
