@@ -831,8 +831,7 @@ namespace SpeakWise
                 await Task.Delay(1500);
                 Dispatcher.Invoke(() =>
                 {
-                    if (_viewModel?.CurrentState != AppState.Processing &&
-                        _viewModel?.CurrentState == AppState.Idle)
+                    if (_viewModel?.CurrentState == AppState.Idle)
                     {
                         _floatingBar?.SetIdleState();
                     }

@@ -107,7 +107,7 @@ public class OrganicBorder : Grid
         _currentRotationSpeed += (_targetRotationSpeed - _currentRotationSpeed) * Math.Min(1.0, deltaTime * 3.0);
         // At speed 1.0 this is 90 degrees per second, one turn every four seconds; Intensity maps
         // speed to 0.5..2.5, giving 45..225 degrees per second.
-        double currentSpeedDegreesPerSecond = (360.0 * 0.25) * _currentRotationSpeed;
+        double currentSpeedDegreesPerSecond = 360.0 / BaseRotationDuration * _currentRotationSpeed;
         _rotationAngle = (_rotationAngle + currentSpeedDegreesPerSecond * deltaTime) % 360;
         UpdateGradientRotation(_rotationAngle);
     }

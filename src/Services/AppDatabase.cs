@@ -246,8 +246,8 @@ namespace SpeakWise.Services
                 value TEXT NOT NULL,
                 updated_at TEXT DEFAULT CURRENT_TIMESTAMP
             )";
-            await using var cmd1 = new SqliteCommand(settingsTable, connection);
-            try { await cmd1.ExecuteNonQueryAsync(); } catch { }
+            await using var settingsCmd = new SqliteCommand(settingsTable, connection);
+            try { await settingsCmd.ExecuteNonQueryAsync(); } catch { }
 
             // 快捷键绑定表
             var hotkeyTable = @"
@@ -259,8 +259,8 @@ namespace SpeakWise.Services
                 is_enabled INTEGER DEFAULT 1,
                 description TEXT
             )";
-            await using var cmd2 = new SqliteCommand(hotkeyTable, connection);
-            try { await cmd2.ExecuteNonQueryAsync(); } catch { }
+            await using var hotkeyCmd = new SqliteCommand(hotkeyTable, connection);
+            try { await hotkeyCmd.ExecuteNonQueryAsync(); } catch { }
 
             // 历史记录表
             var historyTable = @"
@@ -276,8 +276,8 @@ namespace SpeakWise.Services
                 audio_path TEXT,
                 processing_time INTEGER DEFAULT 0
             )";
-            await using var cmd3 = new SqliteCommand(historyTable, connection);
-            try { await cmd3.ExecuteNonQueryAsync(); } catch { }
+            await using var historyCmd = new SqliteCommand(historyTable, connection);
+            try { await historyCmd.ExecuteNonQueryAsync(); } catch { }
 
             // 插入默认设置
             var defaultSettings = new Dictionary<string, string>
