@@ -449,7 +449,7 @@ namespace SpeakWise
             _recordingTimeout.OnDurationUpdated += (s, seconds) =>
             {
                 int max = _recordingTimeout.MaxDurationSeconds;
-                _floatingBar?.ShowRecordingDuration(seconds, max, max - seconds <= 10);
+                _floatingBar?.ShowRecordingDuration(seconds, max, max - seconds <= RecordingTimeoutService.WarningSeconds);
             };
             _recordingTimeout.OnTimeout += (s, e) => _floatingBar?.ShowTimeoutMessage();
         }

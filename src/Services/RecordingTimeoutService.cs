@@ -10,7 +10,7 @@ namespace SpeakWise.Services
     public class RecordingTimeoutService : IRecordingTimeoutService
     {
         private const int TickIntervalMs = 100;
-        private const int WarningSeconds = 10;
+        public const int WarningSeconds = 10;
 
         private readonly object _lock = new();
         private readonly Stopwatch _stopwatch = new();
